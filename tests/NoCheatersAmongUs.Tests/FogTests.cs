@@ -92,6 +92,7 @@ public sealed class FogTests
 	[Fact]
 	public void DiagnosticsListAtMostEightPluginsWithin680Bytes()
 	{
+		Host.NewGame();
 		var plugins = IL2CPPChainloader.Instance.Plugins;
 		string Diagnostics(string guid)
 		{

@@ -1,6 +1,6 @@
+using BepInEx;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
-using BepInEx;
 using InnerNet;
 using System.Text;
 using UnityEngine;

@@ -1,4 +1,5 @@
 using BepInEx;
+using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using Hazel;
 using InnerNet;
@@ -23,7 +24,13 @@ internal static class Host
 		File.WriteAllText(Path.Combine(Paths.ConfigPath, "com.nocheatersamongus.information.cfg"),
 			"[Diagnostics]\nDetailedVisibilityLogging = true\n");
 		IL2CPPChainloader.Instance.LoadPlugins(typeof(InformationCompatibility).Assembly);
+		LoadLog = ManualLogSource.Lines.ToArray();
 	}
+
+	/// <summary>
+	/// What the plug-in logged while it loaded; each new game starts with an empty log.
+	/// </summary>
+	internal static readonly string[] LoadLog;
 
 	internal static AmongUsClient Client => AmongUsClient.Instance!;
 	internal static PlayerControl Local => PlayerControl.LocalPlayer!;
@@ -36,6 +43,7 @@ internal static class Host
 	{
 		foreach (var player in PlayerControl.AllPlayerControls) UnityEngine.Object.Destroy(player.gameObject);
 		PlayerControl.AllPlayerControls.Clear();
+		ManualLogSource.Lines.Clear();
 		AmongUsClient.Instance = new AmongUsClient { HostId = int.MaxValue - 1, ClientId = 7, GameId = ++gameId, GameState = InnerNetClient.GameStates.Started };
 		ShipStatus.Instance ??= new GameObject("Ship").AddComponent<ShipStatus>();
 		var local = PlayerControl.Spawn(0, true, new Vector2(1, 2));

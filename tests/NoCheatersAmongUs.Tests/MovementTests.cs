@@ -13,7 +13,7 @@ public sealed class MovementTests
 	private static uint Negotiate(bool acknowledge)
 	{
 		Host.Frames(1 / 60.0);
-		var negotiation = Host.Sent(249)[0];
+		var negotiation = Sent(0)[0];
 		Assert.Equal(6, negotiation.Length);
 		Assert.Equal(0, negotiation.ReadByte());
 		var nonce = negotiation.ReadUInt32();
@@ -22,8 +22,11 @@ public sealed class MovementTests
 		return nonce;
 	}
 
-	private static MessageReader[] Samples() => Host.Client.Sent
-		.Where(rpc => rpc.CallId == 249 && rpc.Payload[0] == 1).Select(rpc => MessageReader.Get(rpc.Payload)).ToArray();
+	/// <summary>
+	/// The RPC 249 messages of one kind sent in this game: 0 negotiations, 1 samples.
+	/// </summary>
+	private static MessageReader[] Sent(byte kind) => Host.Client.Sent
+		.Where(rpc => rpc.CallId == 249 && rpc.Payload[0] == kind).Select(rpc => MessageReader.Get(rpc.Payload)).ToArray();
 
 	[Fact]
 	public void NegotiationRepeatsUntilAcknowledged()
@@ -34,25 +37,25 @@ public sealed class MovementTests
 		Host.Local.HandleRpc(249, Host.Message((byte)0, nonce + 1, (byte)1));
 		Host.Local.HandleRpc(249, Host.Message((byte)0, nonce, (byte)1, (byte)0));
 		Host.Frames(2.2);
-		Assert.Equal(3, Host.Sent(249).Length);
+		Assert.Equal(3, Sent(0).Length);
 		Assert.Empty(Host.Local.HandledRpcs);
 
 		Host.Local.HandleRpc(249, Host.Message((byte)0, nonce, (byte)1));
 		Host.Frames(1);
-		Assert.Equal(4, Host.Sent(249).Length - Samples().Length);
+		Assert.Equal(4, Sent(0).Length);
 		Host.Frames(3.5);
-		Assert.Equal(4, Host.Sent(249).Length - Samples().Length);
-		Assert.True(Samples().Length > 0);
+		Assert.Equal(4, Sent(0).Length);
+		Assert.True(Sent(1).Length > 0);
 		Assert.Contains(ManualLogSource.Lines, line => line.Contains("Movement v1: sent="));
 
 		Host.Client.GameId += 100;
 		Host.Frames(1 / 60.0);
-		var renewed = Host.Sent(249)[^1];
+		var renewed = Sent(0)[^1];
 		Assert.Equal(0, renewed.ReadByte());
 		Assert.NotEqual(nonce, renewed.ReadUInt32());
-		var samples = Samples().Length;
+		var samples = Sent(1).Length;
 		Host.Frames(0.5);
-		Assert.Equal(samples, Samples().Length);
+		Assert.Equal(samples, Sent(1).Length);
 	}
 
 	[Fact]
@@ -97,12 +100,14 @@ public sealed class MovementTests
 		Host.NewGame();
 		var transform = Host.Local.NetTransform;
 		var nonce = Negotiate(false);
+		Host.Frames(1 / 60.0);
 		Assert.True(transform.Serialize(new MessageWriter(), false));
 		Host.Local.HandleRpc(249, Host.Message((byte)0, nonce, (byte)1));
 
+		var before = Sent(1).Length;
 		Host.Frames(1);
-		Assert.InRange(Samples().Length, 8, 11);
-		var sample = Samples()[^1];
+		Assert.InRange(Sent(1).Length - before, 8, 11);
+		var sample = Sent(1)[^1];
 		Assert.Equal(15, sample.Length);
 		sample.ReadByte();
 		sample.ReadUInt32();
@@ -110,12 +115,12 @@ public sealed class MovementTests
 		sample.ReadUInt32();
 		Assert.True(Vector2.Distance(new Vector2(1, 2), NetHelpers.ReadVector2(sample)) < 0.01f);
 
-		var standing = Samples().Length;
+		var standing = Sent(1).Length;
 		for (var frame = 0; frame < 60; frame++) {
 			transform.body.position = new Vector2(frame * 0.05f, 0);
 			Engine.Frame(1 / 60.0);
 		}
-		Assert.InRange(Samples().Length - standing, 29, 31);
+		Assert.InRange(Sent(1).Length - standing, 29, 31);
 		var writer = new MessageWriter();
 		Assert.False(transform.Serialize(writer, false));
 		Assert.Empty(writer.ToByteArray());

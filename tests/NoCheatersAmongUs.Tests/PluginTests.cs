@@ -17,8 +17,8 @@ public sealed class PluginTests
 		Assert.True(loader.GetComponent<FogObserver>());
 		Assert.True(loader.GetComponent<MovementObserver>());
 		Assert.True(loader.GetComponent<MainMenuVersion>());
-		Assert.Contains(ManualLogSource.Lines, line => line.Contains("Meeting compatibility loaded"));
-		Assert.Contains(ManualLogSource.Lines, line => line.Contains("] Compatibility loaded"));
+		Assert.Contains(Host.LoadLog, line => line.Contains("Meeting compatibility loaded"));
+		Assert.Contains(Host.LoadLog, line => line.Contains("] Compatibility loaded"));
 	}
 
 	[Fact]

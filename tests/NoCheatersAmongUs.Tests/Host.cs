@@ -74,8 +74,10 @@ internal static class Host
 	}
 
 	/// <summary>
-	/// A reader over each RPC with this call id that the plug-in sent in this game.
+	/// A reader over each RPC with this call id, and this first payload byte when one is given, that
+	/// the plug-in sent in this game.
 	/// </summary>
-	internal static MessageReader[] Sent(byte callId) =>
-		Client.Sent.Where(rpc => rpc.CallId == callId).Select(rpc => MessageReader.Get(rpc.Payload)).ToArray();
+	internal static MessageReader[] Sent(byte callId, byte? first = null) => Client.Sent
+		.Where(rpc => rpc.CallId == callId && (first is null || rpc.Payload[0] == first))
+		.Select(rpc => MessageReader.Get(rpc.Payload)).ToArray();
 }

@@ -13,7 +13,7 @@ public sealed class MovementTests
 	private static uint Negotiate(bool acknowledge)
 	{
 		Host.Frames(1 / 60.0);
-		var negotiation = Sent(0)[0];
+		var negotiation = Host.Sent(249, 0)[0];
 		Assert.Equal(6, negotiation.Length);
 		Assert.Equal(0, negotiation.ReadByte());
 		var nonce = negotiation.ReadUInt32();
@@ -21,12 +21,6 @@ public sealed class MovementTests
 		if (acknowledge) Host.Local.HandleRpc(249, Host.Message((byte)0, nonce, (byte)1));
 		return nonce;
 	}
-
-	/// <summary>
-	/// The RPC 249 messages of one kind sent in this game: 0 negotiations, 1 samples.
-	/// </summary>
-	private static MessageReader[] Sent(byte kind) => Host.Client.Sent
-		.Where(rpc => rpc.CallId == 249 && rpc.Payload[0] == kind).Select(rpc => MessageReader.Get(rpc.Payload)).ToArray();
 
 	[Fact]
 	public void NegotiationRepeatsUntilAcknowledged()
@@ -37,25 +31,25 @@ public sealed class MovementTests
 		Host.Local.HandleRpc(249, Host.Message((byte)0, nonce + 1, (byte)1));
 		Host.Local.HandleRpc(249, Host.Message((byte)0, nonce, (byte)1, (byte)0));
 		Host.Frames(2.2);
-		Assert.Equal(3, Sent(0).Length);
+		Assert.Equal(3, Host.Sent(249, 0).Length);
 		Assert.Empty(Host.Local.HandledRpcs);
 
 		Host.Local.HandleRpc(249, Host.Message((byte)0, nonce, (byte)1));
 		Host.Frames(1);
-		Assert.Equal(4, Sent(0).Length);
+		Assert.Equal(4, Host.Sent(249, 0).Length);
 		Host.Frames(3.5);
-		Assert.Equal(4, Sent(0).Length);
-		Assert.True(Sent(1).Length > 0);
+		Assert.Equal(4, Host.Sent(249, 0).Length);
+		Assert.True(Host.Sent(249, 1).Length > 0);
 		Assert.Contains(ManualLogSource.Lines, line => line.Contains("Movement v1: sent="));
 
 		Host.Client.GameId += 100;
 		Host.Frames(1 / 60.0);
-		var renewed = Sent(0)[^1];
+		var renewed = Host.Sent(249, 0)[^1];
 		Assert.Equal(0, renewed.ReadByte());
 		Assert.NotEqual(nonce, renewed.ReadUInt32());
-		var samples = Sent(1).Length;
+		var samples = Host.Sent(249, 1).Length;
 		Host.Frames(0.5);
-		Assert.Equal(samples, Sent(1).Length);
+		Assert.Equal(samples, Host.Sent(249, 1).Length);
 	}
 
 	[Fact]
@@ -104,10 +98,10 @@ public sealed class MovementTests
 		Assert.True(transform.Serialize(new MessageWriter(), false));
 		Host.Local.HandleRpc(249, Host.Message((byte)0, nonce, (byte)1));
 
-		var before = Sent(1).Length;
+		var before = Host.Sent(249, 1).Length;
 		Host.Frames(1);
-		Assert.InRange(Sent(1).Length - before, 8, 11);
-		var sample = Sent(1)[^1];
+		Assert.InRange(Host.Sent(249, 1).Length - before, 8, 11);
+		var sample = Host.Sent(249, 1)[^1];
 		Assert.Equal(15, sample.Length);
 		sample.ReadByte();
 		sample.ReadUInt32();
@@ -115,12 +109,12 @@ public sealed class MovementTests
 		sample.ReadUInt32();
 		Assert.True(Vector2.Distance(new Vector2(1, 2), NetHelpers.ReadVector2(sample)) < 0.01f);
 
-		var standing = Sent(1).Length;
+		var standing = Host.Sent(249, 1).Length;
 		for (var frame = 0; frame < 60; frame++) {
 			transform.body.position = new Vector2(frame * 0.05f, 0);
 			Engine.Frame(1 / 60.0);
 		}
-		Assert.InRange(Sent(1).Length - standing, 29, 31);
+		Assert.InRange(Host.Sent(249, 1).Length - standing, 29, 31);
 		var writer = new MessageWriter();
 		Assert.False(transform.Serialize(writer, false));
 		Assert.Empty(writer.ToByteArray());

@@ -187,34 +187,34 @@ public sealed class MovementObserver : MonoBehaviour
 		private static bool Prefix(CustomNetworkTransform __instance, byte __0, MessageReader __1)
 		{
 			if (__0 != 248 || !Session || __instance.AmOwner) return true;
-			// Header is nonce, kind, milliseconds, sequence and visibility, 12 bytes; a visible
-			// payload adds 8 more bytes holding a float and a Vector2.
+			// Header is nonce, kind, epoch, sequence and visibility, 12 bytes; a visible payload
+			// adds 8 more bytes holding the sample time and the position.
 			if (__1.Length - __1.Position < 12 || __1.ReadUInt32() != nonce) return false;
 			var kind = __1.ReadByte();
-			var millisecond = __1.ReadUInt32();
+			var epoch = __1.ReadUInt32();
 			var sequence = __1.ReadUInt16();
 			var visible = __1.ReadBoolean();
 			// Kind 0 is a control message and kind 1 a movement sample; a hidden message must be
 			// control.
 			if (kind > 1 || __1.Length - __1.Position != (visible ? 8 : 0) || (!visible && kind != 0)) return false;
-			var velocityX = visible ? __1.ReadSingle() : 0;
-			var p = visible ? NetHelpers.ReadVector2(__1) : Vector2.zero;
+			var time = visible ? __1.ReadSingle() : 0;
+			var position = visible ? NetHelpers.ReadVector2(__1) : Vector2.zero;
 			if (!Remotes.TryGetValue(__instance.NetId, out var remote)) {
 				if (kind != 0) return false; // Missed the baseline; wait rather than invent a neighbor.
 				remote = new Remote { Transform = __instance };
 				Remotes[__instance.NetId] = remote;
 			}
-			var sample = new MovementTimeline.Sample(velocityX, p.x, p.y);
+			var sample = new MovementTimeline.Sample(time, position.x, position.y);
 			var nowSeconds = Time.realtimeSinceStartupAsDouble;
 			if (kind == 0) {
 				// A control message resets native queues and velocity so old native positions
 				// cannot snap the player.
-				if (!remote.Timeline.Control(millisecond, sequence, visible, sample, nowSeconds)) return false;
+				if (!remote.Timeline.Control(epoch, sequence, visible, sample, nowSeconds)) return false;
 				__instance.ClearPositionQueues();
 				if (__instance.body) __instance.body.velocity = Vector2.zero;
-				InformationCompatibility.ApplyMovementVisibility(__instance, visible, p, sequence);
+				InformationCompatibility.ApplyMovementVisibility(__instance, visible, position, sequence);
 			}
-			else if (remote.Timeline.Push(millisecond, sequence, sample, nowSeconds)) {
+			else if (remote.Timeline.Push(epoch, sequence, sample, nowSeconds)) {
 				received++;
 				// Each accepted sample also serves as an acknowledgement and keeps Active true.
 				acknowledged = nowSeconds;

@@ -58,7 +58,7 @@ public sealed class MovementObserver : MonoBehaviour
 	/// The host id 2147483646 marks the host-run servers this protocol is meant for.
 	/// </summary>
 	private static bool Session => AmongUsClient.Instance != null &&
-		PlayerControl.LocalPlayer != null && AmongUsClient.Instance.HostId == 2147483646 &&
+		PlayerControl.LocalPlayer != null && AmongUsClient.Instance.HostId == int.MaxValue - 1 &&
 		(AmongUsClient.Instance.GameState == InnerNetClient.GameStates.Joined ||
 		 AmongUsClient.Instance.GameState == InnerNetClient.GameStates.Started);
 
@@ -132,8 +132,7 @@ public sealed class MovementObserver : MonoBehaviour
 			var position = new Vector2(sample.X, sample.Y);
 			transform.body.position = position;
 			// Only x and y come from the stream; z stays whatever the game uses.
-			var observedZ = transform.transform.position;
-			transform.transform.position = new Vector3(position.x, position.y, observedZ.z);
+			transform.transform.position = new Vector3(position.x, position.y, transform.transform.position.z);
 			if (!remote.Physics) remote.Physics = transform.GetComponent<PlayerPhysics>();
 			if (!remote.Physics) continue;
 			// Keep Unity animators on the same rendered clock as the body.
@@ -141,8 +140,7 @@ public sealed class MovementObserver : MonoBehaviour
 			// Velocity is set just long enough for HandleAnimation to choose walk or idle, capped
 			// at 12, then zeroed so physics does not move the body between frames.
 			try {
-				var velocity = new Vector2(sampledVelocityX, sampledVelocityY);
-				transform.body.velocity = Vector2.ClampMagnitude(velocity, 12f);
+				transform.body.velocity = Vector2.ClampMagnitude(new Vector2(sampledVelocityX, sampledVelocityY), 12f);
 				var data = remote.Physics.myPlayer.Data;
 				remote.Physics.HandleAnimation(data != null && data.IsDead);
 			}

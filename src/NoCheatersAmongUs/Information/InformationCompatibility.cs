@@ -36,7 +36,7 @@ public sealed class InformationCompatibility:BasePlugin
         // has already disabled.
         if (Hidden.ContainsKey(transform.NetId)) return; var renderers=transform.GetComponentsInChildren<Renderer>(true).ToArray();var colliders=transform.GetComponentsInChildren<Collider2D>(true).ToArray();
         Hidden[transform.NetId]=new HiddenView{Transform=transform,Renderers=renderers,Colliders=colliders,Enabled=colliders.Select(c=>c.enabled).ToArray()};
-        foreach(var view in renderers) view.forceRenderingOff=true;
+        foreach(var renderer in renderers) renderer.forceRenderingOff=true;
         foreach(var collider in colliders) collider.enabled=false;
     }
     internal static void ApplyMovementVisibility(CustomNetworkTransform transform,bool visible,Vector2 position,ushort sid)
@@ -76,11 +76,11 @@ public sealed class InformationCompatibility:BasePlugin
                 if(__instance.body!=null) __instance.body.velocity=Vector2.zero;
                 return false;
             }
-            var vector = NetHelpers.ReadVector2(__1);
-            Hide(__instance);Hidden[__instance.NetId].PendingPosition=vector;
+            var position = NetHelpers.ReadVector2(__1);
+            Hide(__instance);Hidden[__instance.NetId].PendingPosition=position;
             __instance.lastSequenceId=(ushort)(sid-1);
-            __instance.SnapTo(vector,sid);
-            if(Vector2.Distance(__instance.transform.position,vector)<.03f) { Hidden[__instance.NetId].Restore();Hidden.Remove(__instance.NetId); }
+            __instance.SnapTo(position,sid);
+            if(Vector2.Distance(__instance.transform.position,position)<.03f) { Hidden[__instance.NetId].Restore();Hidden.Remove(__instance.NetId); }
             else { Output?.LogWarning("[NCA fog] Reveal placement deferred for netId "+__instance.NetId);}
             return false;
         }
@@ -97,7 +97,7 @@ public sealed class InformationCompatibility:BasePlugin
             var p=__instance.transform.position;return Mathf.Abs(p.x-40)>.05f||Mathf.Abs(p.y-40)>.05f;
         }
     }
-    internal static readonly Dictionary<byte,int> Counts=new();internal static float LastCount;
+    internal static readonly Dictionary<byte,int> Counts=new();internal static float LastCountTime;
     /// <summary>
     /// Cuts by character count, not bytes.
     /// </summary>
@@ -111,19 +111,19 @@ public sealed class InformationCompatibility:BasePlugin
             + "; os=" + Truncate(SystemInfo.operatingSystem, 70) + "; gpu=" + Truncate(SystemInfo.graphicsDeviceName, 60)
             + "; loaded=" + plugins.Length + "; " + string.Join("; ",
                 plugins.Take(8).Select(p => Truncate(p.Metadata.GUID, 48) + "@" + Truncate(p.Metadata.Version.ToString(), 16)));
-        var host=AmongUsClient.Instance;var message=host.StartRpcImmediately(PlayerControl.LocalPlayer.NetId,250,Hazel.SendOption.Reliable,host.HostId);
+        var client=AmongUsClient.Instance;var message=client.StartRpcImmediately(PlayerControl.LocalPlayer.NetId,250,Hazel.SendOption.Reliable,client.HostId);
         while(Encoding.UTF8.GetByteCount(text)>680)text=text[..^1];
-        message.Write((byte)5);message.Write(text);host.FinishRpcImmediately(message);
+        message.Write((byte)5);message.Write(text);client.FinishRpcImmediately(message);
     }
     static float nextAdmin,nextCamera;static string lastCamera;
-    internal static void ResetInformation(){Counts.Clear();LastCount=0;Fog=false;Allowed=false;nextAdmin=0;nextCamera=0;lastCamera=null;}
+    internal static void ResetInformation(){Counts.Clear();LastCountTime=0;Fog=false;Allowed=false;nextAdmin=0;nextCamera=0;lastCamera=null;}
     internal static bool Hosted => AmongUsClient.Instance != null && AmongUsClient.Instance.HostId == int.MaxValue - 1
         && PlayerControl.LocalPlayer != null && AmongUsClient.Instance.GameState == InnerNetClient.GameStates.Started;
     internal static void Send(byte op,string camera=null)
     {
         if(!Hosted) return;
-        var host=AmongUsClient.Instance;var message=host.StartRpcImmediately(PlayerControl.LocalPlayer.NetId,250,Hazel.SendOption.Reliable,host.HostId);
-        message.Write(op);if(camera!=null)message.Write(camera);host.FinishRpcImmediately(message);
+        var client=AmongUsClient.Instance;var message=client.StartRpcImmediately(PlayerControl.LocalPlayer.NetId,250,Hazel.SendOption.Reliable,client.HostId);
+        message.Write(op);if(camera!=null)message.Write(camera);client.FinishRpcImmediately(message);
     }
     internal static bool Fog,Allowed;
     [HarmonyPatch(typeof(PlayerControl),nameof(PlayerControl.HandleRpc))]
@@ -141,7 +141,7 @@ public sealed class InformationCompatibility:BasePlugin
             // More than 32 entries rejects the reply without reading the entries or updating the
             // timestamp.
             if(count>32)return false;for(int index=0;index<count;index++)Counts[__1.ReadByte()]=__1.ReadByte();
-            LastCount=Time.realtimeSinceStartup;return false;
+            LastCountTime=Time.realtimeSinceStartup;return false;
         }
     }
     [HarmonyPatch(typeof(MapCountOverlay),nameof(MapCountOverlay.Update))]
@@ -152,7 +152,7 @@ public sealed class InformationCompatibility:BasePlugin
             // Asks the server for counts at most every 0.25 s while the map is open.
             if(!Hosted)return;if(Time.realtimeSinceStartup>=nextAdmin){nextAdmin=Time.realtimeSinceStartup+.25f;Send(1);}
             // Counts older than 0.8 s, or not allowed, are shown as zero.
-            if(!Fog)return;bool fresh=Allowed&&Time.realtimeSinceStartup-LastCount<.8f;
+            if(!Fog)return;bool fresh=Allowed&&Time.realtimeSinceStartup-LastCountTime<.8f;
             foreach(var area in __instance.CountAreas)area.UpdateCount(fresh?Counts.GetValueOrDefault((byte)area.RoomType):0);
         }
     }

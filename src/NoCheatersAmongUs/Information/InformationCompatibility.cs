@@ -13,7 +13,7 @@ using UnityEngine;
 
 namespace NoCheatersAmongUs.Information;
 
-[BepInPlugin("com.nocheatersamongus.information","Among Us Verified","0.5.3")]
+[BepInPlugin("com.nocheatersamongus.information","Among Us Verified",Version)]
 [BepInIncompatibility("com.nocheatersamongus.meetingcompatibility")]
 public sealed class InformationCompatibility:BasePlugin
 {

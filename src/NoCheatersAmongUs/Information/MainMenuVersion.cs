@@ -40,7 +40,7 @@ public sealed class MainMenuVersion : MonoBehaviour
 		var height = 30 * scale;
 		// safeArea uses a bottom-left origin while GUI uses top-left, so yMin is flipped to anchor
 		// the label above the bottom safe edge.
-		var compositeRect = new Rect(
+		var labelRect = new Rect(
 			safe.xMin + margin,
 			Screen.height - safe.yMin - margin - height,
 			Mathf.Max(0, safe.width - margin * 2),
@@ -52,9 +52,9 @@ public sealed class MainMenuVersion : MonoBehaviour
 		try {
 			GUI.depth = -100;
 			GUI.color = new Color(0, 0, 0, 0.8f);
-			GUI.Label(new Rect(compositeRect.x + scale, compositeRect.y + scale, compositeRect.width, compositeRect.height), Label, style);
+			GUI.Label(new Rect(labelRect.x + scale, labelRect.y + scale, labelRect.width, labelRect.height), Label, style);
 			GUI.color = new Color(0.3f, 0.87f, 0.5f, 1);
-			GUI.Label(compositeRect, Label, style);
+			GUI.Label(labelRect, Label, style);
 		}
 		finally {
 			GUI.color = previousColor;

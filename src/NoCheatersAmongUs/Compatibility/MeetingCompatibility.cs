@@ -26,7 +26,7 @@ internal static class MeetingCompatibility
         clientType = assembly.GetType("AmongUsClient", true)!;
         var wrapUp = AccessTools.Method(assembly.GetType("ExileController", true)!, "WrapUp", Type.EmptyTypes);
         var gameEnd = AccessTools.Method(assembly.GetTypes()
-            .Single(t => t.Name == "LogicGameFlowNormal")!, "IsGameOverDueToDeath", Type.EmptyTypes);
+            .Single(t => t.Name == "LogicGameFlowNormal"), "IsGameOverDueToDeath", Type.EmptyTypes);
         // Refuses to patch unless both targets exist and the game-over check returns bool, since
         // the prefix writes a bool result.
         if (wrapUp is null || gameEnd is null || gameEnd.ReturnType != typeof(bool))

@@ -26,7 +26,6 @@ namespace BepInEx
 	public sealed class PluginInfo
 	{
 		public required BepInPlugin Metadata { get; init; }
-		public object? Instance { get; internal set; }
 	}
 
 	public static class Paths
@@ -74,10 +73,8 @@ namespace BepInEx.Unity.IL2CPP
 			foreach (var type in assembly.GetTypes().Where(type => type.IsSubclassOf(typeof(BasePlugin)) && !type.IsAbstract)) {
 				if (type.GetCustomAttribute<BepInPlugin>() is not { } metadata) continue;
 				if (type.GetCustomAttributes<BepInIncompatibility>().Any(other => Plugins.ContainsKey(other.IncompatibilityGUID))) continue;
-				var info = new PluginInfo { Metadata = metadata };
-				Plugins[metadata.GUID] = info;
+				Plugins[metadata.GUID] = new PluginInfo { Metadata = metadata };
 				var plugin = (BasePlugin)Activator.CreateInstance(type)!;
-				info.Instance = plugin;
 				plugin.Load();
 			}
 		}
